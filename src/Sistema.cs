@@ -19,8 +19,9 @@ namespace Ralnera
 
         public static string CarpetaInicial
         {
-            // This is the root of the system drive, for example C:\Ralnera.
-            get { return Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Ralnera"); }
+            // On Windows the root of the system drive, for example C:\Ralnera; elsewhere under the home folder.
+            get { return Ajustes.EnWindows ? Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Ralnera")
+                                           : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Ralnera"); }
         }
 
         public static string Lee(string nombre)

@@ -50,7 +50,8 @@ namespace Ralnera
             // El instalador se diseñó para una pantalla a 96 ppp: 960 x 600 es el
             // tamaño lógico de la ventana y aquí se escala al DPI de esta pantalla, para que
             // el diseño se vea igual de grande y bien encajado en cualquier resolución.
-            float escala = DeviceDpi / 96f;
+            float escala;
+            using (var g = Graphics.FromHwnd(IntPtr.Zero)) escala = g.DpiX / 96f;
             // At 144 dpi the scale is 1.5 and the client area becomes 1440 x 900.
             ClientSize = new Size(
                 (int)Math.Round(960f * escala), (int)Math.Round(600f * escala));
@@ -307,7 +308,7 @@ namespace Ralnera
                             : (r.Datos != null && r.Datos.TryGetValue("falta_2fa", out falta2) && falta2 is bool && (bool)falta2) ? "falta_2fa"
                             : r.estado == 404 ? "nohay"
                             : (r.estado == 0 || r.estado >= 500 || r.estado == 429) ? "sinred" : "fallo";
-                        Manda(M("jugar", "r", razon, "d", r.d));
+                        Manda(M("jugar", "r", razon, "d", r.Payload));
                         return;
                     }
                     var arranque = new ProcessStartInfo(inst.Ejecutable)
@@ -366,7 +367,7 @@ namespace Ralnera
                 try { r = Cuentas.Pide(metodo as string, ruta as string, cuerpo); }
                 catch (Exception) { r = new Respuesta { estado = 0 }; }
                 // Any exception becomes status 0 so the page always gets an answer for its id.
-                Manda(M("api", "id", id, "estado", r.estado, "d", r.d));
+                Manda(M("api", "id", id, "estado", r.estado, "d", r.Payload));
             }) { IsBackground = true }.Start();
         }
 
