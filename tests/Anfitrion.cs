@@ -40,8 +40,8 @@ namespace Ralnera.Pruebas
 
         public static string Carpeta() { return Path.Combine(Temporal, Guid.NewGuid().ToString("N")); }
 
-        // Publica esos archivos (ruta -> contenido) como esa versión.
-        public void Publica(string version, Dictionary<string, string> archivos)
+        // Publica esos archivos (ruta -> contenido) como esa versión; devuelve su carpeta.
+        public string Publica(string version, Dictionary<string, string> archivos)
         {
             Para();
             var carpeta = Carpeta();
@@ -53,6 +53,7 @@ namespace Ralnera.Pruebas
             }
             servidor = new Servidor(Puerto, carpeta, version, null, new Dictionary<string, string> { { Correo, Clave } });
             servidor.Inicia();
+            return carpeta;
         }
 
         // En el puerto del servidor, otro que contesta siempre lo mismo a cada ruta.

@@ -90,6 +90,35 @@ namespace Ralnera.Pruebas
         }
 
         [Fact]
+        public void UnArchivoQueNoCumpleSuHuellaSeReintentaYFalla()
+        {
+            var publicado = anfitrion.Publica("1.0", Version("primeros datos"));
+            File.WriteAllText(Path.Combine(publicado, "Ralnera_Data", "datos.bin"), "otros datos");
+            var i = new Instalador(Anfitrion.Carpeta());
+            var e = Assert.Throws<Fallo>(() => i.Instala("es"));
+            Assert.Equal("red", e.Clave);
+            Assert.Contains("Ralnera_Data/datos.bin", e.Message);
+            Assert.Empty(Directory.GetFiles(Path.Combine(i.Juego, "Ralnera_Data"), "datos.bin*"));
+            Assert.Null(i.VersionInstalada);
+            Assert.True(i.Interrumpida);
+        }
+
+        [Fact]
+        public void ElManifiestoGuardadoValeMientrasNoCambieLaPublicacion()
+        {
+            anfitrion.Publica("1.0", Version("primeros datos"));
+            var carpeta = Anfitrion.Carpeta();
+            Directory.CreateDirectory(carpeta);
+            Assert.Equal(3, Instalador.PideManifiesto(carpeta).archivos.Count);
+            var version = Red.Texto(Ajustes.Base + "/descargas/version.json");
+            // El mismo version.json sin manifiesto que bajar: vale la copia; otra hora de publicación, no.
+            using (anfitrion.Sirve(new Dictionary<string, string> { { "/descargas/version.json", version } }))
+                Assert.Equal(3, Instalador.PideManifiesto(carpeta).archivos.Count);
+            using (anfitrion.Sirve(new Dictionary<string, string> { { "/descargas/version.json", version.Replace("\"publicado\":\"", "\"publicado\":\"1") } }))
+                Assert.Equal("red", Assert.Throws<Fallo>(() => Instalador.PideManifiesto(carpeta)).Clave);
+        }
+
+        [Fact]
         public void UnManifiestoQueSaleDeLaCarpetaSeRechaza()
         {
             var manifiesto = "{\"version\":\"9\",\"archivos\":[{\"ruta\":\"../fuera.bin\",\"sha256\":\"" + new string('a', 64) + "\",\"tamano\":1}]}";
