@@ -89,7 +89,7 @@ namespace Ralnera
             string clave = null;
             try
             {
-                var w = (Dictionary<string, object>)((Dictionary<string, object>)d["plataformas"])["StandaloneWindows64"];
+                var w = (Dictionary<string, object>)((Dictionary<string, object>)d["plataformas"])[Ajustes.Plataforma];
                 url = Ajustes.Base + new Uri((string)w["manifiesto"]).PathAndQuery;
                 object pub;
                 // Without a publication time there is no key, so the manifest is always fetched
@@ -276,7 +276,7 @@ namespace Ralnera
 
             // A Windows path longer than 259 characters would fail. The longest manifest path plus
             // the separator and «.parte» is checked up front, before anything is written.
-            if (Ajustes.EnWindows && Juego.Length + 1 + man.archivos.Max(a => a.ruta.Length) + ".parte".Length > 259)
+            if (Ajustes.EnWindows && Juego.Length + 1 + man.archivos.Max(a => a.ruta.Length) + ".parte".Length > Ajustes.RutaMaxima)
                 throw new Fallo("ruta");
             try
             {
@@ -324,7 +324,7 @@ namespace Ralnera
                 // Besides what must be downloaded, 300 MB is left free. The check is skipped when
                 // nothing needs downloading. Libre returns 0 when the disk cannot be read, so any
                 // pending download then fails here.
-                if (porBajar > 0 && libre < porBajar + 300 * 1000 * 1000) throw new Fallo("espacio");
+                if (porBajar > 0 && libre < porBajar + Ajustes.MargenDisco) throw new Fallo("espacio");
                 // a partir de aquí la barra y el tiempo tienen un total propio: lo que no se vuelve a
                 // bajar no entra en la cuenta
                 Interlocked.Exchange(ref porDescargar, porBajar);
@@ -333,7 +333,7 @@ namespace Ralnera
                 modo = "desc";
                 // Six parallel downloads, largest files first, so a big file does not end up
                 // running alone at the end.
-                Reparte(faltan.OrderByDescending(a => a.tamano).ToList(), 6, Trae);
+                Reparte(faltan.OrderByDescending(a => a.tamano).ToList(), Ajustes.Paralelas, Trae);
 
                 modo = "fin";
                 Emite(total, cuantos);

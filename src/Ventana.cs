@@ -192,7 +192,7 @@ namespace Ralnera
                 foreach (var a in man.archivos) total += a.tamano;
                 d["total"] = total;
                 // Lo que falta por bajar, más 300 MB de margen para los datos del juego.
-                d["necesita"] = (instalador.HayAlgo ? 0L : total) + 300000000L;
+                d["necesita"] = (instalador.HayAlgo ? 0L : total) + Ajustes.MargenDisco;
             }
             if (pantalla != null) d["pantalla"] = pantalla;
             Manda(d);
