@@ -162,11 +162,11 @@ public class Servidor
 
     // ------------------------------------------------------------------ cuentas
 
-    static string Azar(int n)
+    static byte[] Azar(int n)
     {
         var b = new byte[n];
         using (var r = RandomNumberGenerator.Create()) r.GetBytes(b);
-        return Convert.ToBase64String(b);
+        return b;
     }
 
     static string Base64Url(byte[] b)
@@ -183,7 +183,7 @@ public class Servidor
     // A new session for the account, in its cookie.
     void Entra(HttpListenerContext c, string cuenta)
     {
-        var token = Base64Url(Convert.FromBase64String(Azar(32)));
+        var token = Base64Url(Azar(32));
         lock (sesiones) sesiones[token] = cuenta;
         c.Response.AppendHeader("Set-Cookie", "sesion=" + token + "; Path=/cuentas; HttpOnly");
         Json(c, 200, new Dictionary<string, object> { { "ok", true }, { "cuenta", cuenta } });
@@ -197,7 +197,7 @@ public class Servidor
         if (c.Request.HttpMethod == "GET" && ruta == "/api/sesion")
         {
             if (Galleta(c, "csrf") == null)
-                c.Response.AppendHeader("Set-Cookie", "csrf=" + Base64Url(Convert.FromBase64String(Azar(24))) + "; Path=/cuentas");
+                c.Response.AppendHeader("Set-Cookie", "csrf=" + Base64Url(Azar(24)) + "; Path=/cuentas");
             Json(c, 200, new Dictionary<string, object> { { "ok", true }, { "cuenta", cuenta }, { "google", cliente } });
             return;
         }
@@ -232,7 +232,7 @@ public class Servidor
                 break;
             case "/api/lanzador/permiso":
                 if (cuenta == null) Json(c, 401, no);
-                else Json(c, 200, new Dictionary<string, object> { { "ok", true }, { "permiso", Azar(32) }, { "cuenta", cuenta } });
+                else Json(c, 200, new Dictionary<string, object> { { "ok", true }, { "permiso", Convert.ToBase64String(Azar(32)) }, { "cuenta", cuenta } });
                 break;
             default:
                 Json(c, 404, no);
@@ -270,7 +270,7 @@ public class Servidor
         string destino;
         if (q["decision"] == "permitir" && !string.IsNullOrEmpty(q["nombre"]))
         {
-            var codigo = Base64Url(Convert.FromBase64String(Azar(24)));
+            var codigo = Base64Url(Azar(24));
             lock (codigos) codigos[codigo] = new[] { vuelta, q["code_challenge"], q["nombre"] };
             destino = "code=" + Uri.EscapeDataString(codigo);
         }
