@@ -74,8 +74,9 @@ namespace Ralnera
                 // The file maps origin to cookies; cookies stored for a different origin are
                 // ignored, so changing RALNERA_CUENTAS starts without a session.
                 if (!Red.Json<Dictionary<string, object>>(Encoding.UTF8.GetString(enc)).TryGetValue(AjustesCuentas.Origen, out origenes)) return;
+                // Con el dominio y la ruta con que las pone el servicio: una galleta nueva sustituye a la guardada.
                 foreach (KeyValuePair<string, object> g in (Dictionary<string, object>)origenes)
-                    caja.Add(new Cookie(g.Key, (string)g.Value, "/", AjustesCuentas.Base.Host) { Secure = AjustesCuentas.Base.Scheme == "https" });
+                    caja.Add(AjustesCuentas.Base, new Cookie(g.Key, (string)g.Value, AjustesCuentas.Base.AbsolutePath) { Secure = AjustesCuentas.Base.Scheme == "https" });
             }
             catch (Exception) { }
         }

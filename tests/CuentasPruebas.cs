@@ -96,6 +96,31 @@ namespace Ralnera.Pruebas
             Assert.Equal(401, Cuentas.Pide("POST", "/api/lanzador/permiso", Cuerpo("plataforma", "win")).estado);
         }
 
+        // Como al abrir otra vez el lanzador: la sesión sólo está en el archivo.
+        static void Reabre()
+        {
+            var guardado = File.ReadAllBytes(AjustesCuentas.Archivo);
+            Cuentas.Olvida();
+            File.WriteAllBytes(AjustesCuentas.Archivo, guardado);
+            typeof(Cuentas).GetField("cargada", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+        }
+
+        [Fact]
+        public void LaSesionGuardadaQueElServidorOlvidoLaSustituyeLaNueva()
+        {
+            var permiso = Cuerpo("plataforma", "win");
+            Assert.True(Cuentas.Pide("POST", "/api/entrar", Cuerpo("correo", Anfitrion.Correo, "clave", Anfitrion.Clave)).Bien);
+            Reabre();
+            Assert.True(Cuentas.Pide("POST", "/api/lanzador/permiso", permiso).Bien);
+            // El servidor olvida las sesiones: la guardada ya no vale y entrar de nuevo la sustituye.
+            anfitrion.Publica("1.0", new Dictionary<string, string> { { "Ralnera.exe", "juego" } });
+            Assert.Equal(401, Cuentas.Pide("POST", "/api/lanzador/permiso", permiso).estado);
+            Assert.True(Cuentas.Pide("POST", "/api/entrar", Cuerpo("correo", Anfitrion.Correo, "clave", Anfitrion.Clave)).Bien);
+            Assert.True(Cuentas.Pide("POST", "/api/lanzador/permiso", permiso).Bien);
+            Reabre();
+            Assert.True(Cuentas.Pide("POST", "/api/lanzador/permiso", permiso).Bien);
+        }
+
         // Empieza con un navegador de mentira: abre sólo apunta la dirección; el resultado llega aquí.
         static Dictionary<string, object> Espera(Google g, Action<string> navegador)
         {
