@@ -31,12 +31,12 @@ namespace Ralnera
                         return;
                     }
                     var propia = Extrae();
-                    AppDomain.CurrentDomain.AssemblyResolve += delegate(object assembly, ResolveEventArgs e)
+                    AppDomain.CurrentDomain.AssemblyResolve += delegate(object s, ResolveEventArgs e)
                     {
                         // Resolves only assemblies whose simple name has a matching .dll in the
                         // extracted folder; any other returns null and the load fails as usual.
-                        var allowCall = Path.Combine(propia, new AssemblyName(e.Name).Name + ".dll");
-                        return File.Exists(allowCall) ? Assembly.LoadFrom(allowCall) : null;
+                        var dll = Path.Combine(propia, new AssemblyName(e.Name).Name + ".dll");
+                        return File.Exists(dll) ? Assembly.LoadFrom(dll) : null;
                     };
                     // Arranca no se inserta aquí: sus tipos vienen de las bibliotecas
                     // extraídas y sólo se resuelven una vez enganchado AssemblyResolve.
@@ -61,19 +61,19 @@ namespace Ralnera
             var assembly = Assembly.GetExecutingAssembly();
             // The first 12 hex digits of the module version id give each build its own folder, so
             // a new build never writes over files an older one extracted.
-            var allowDestino = Path.Combine(Propia, "lanzador", assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 12));
+            var destino = Path.Combine(Propia, "lanzador", assembly.ManifestModule.ModuleVersionId.ToString("N").Substring(0, 12));
             foreach (var id in assembly.GetManifestResourceNames())
             {
                 // A '/' in a resource name becomes a subfolder.
-                var trace = Path.Combine(allowDestino, id.Replace('/', Path.DirectorySeparatorChar));
-                using (var flota = assembly.GetManifestResourceStream(id))
+                var ruta = Path.Combine(destino, id.Replace('/', Path.DirectorySeparatorChar));
+                using (var recurso = assembly.GetManifestResourceStream(id))
                 {
-                    if (File.Exists(trace) && new FileInfo(trace).Length == flota.Length) continue;
-                    Directory.CreateDirectory(Path.GetDirectoryName(trace));
-                    using (var salida = File.Create(trace)) flota.CopyTo(salida);
+                    if (File.Exists(ruta) && new FileInfo(ruta).Length == recurso.Length) continue;
+                    Directory.CreateDirectory(Path.GetDirectoryName(ruta));
+                    using (var salida = File.Create(ruta)) recurso.CopyTo(salida);
                 }
             }
-            return allowDestino;
+            return destino;
         }
     }
 }
