@@ -303,13 +303,13 @@ namespace Ralnera
                 Reparte(man.archivos, Math.Max(4, Math.Min(12, Environment.ProcessorCount)), a =>
                 {
                     string dest = Local(a.ruta);
-                    var quieto = new FileInfo(dest);
+                    var info = new FileInfo(dest);
                     bool ya = false;
-                    if (quieto.Exists && quieto.Length == a.tamano)
+                    if (info.Exists && info.Length == a.tamano)
                         try
                         {
                             // lo que ya se comprobó en una pasada anterior y no ha cambiado desde entonces no se vuelve a leer
-                            string s; ya = (vistos.TryGetValue(a.ruta, out s) && s == Sello(quieto, a.sha256)) || Huella(dest) == a.sha256;
+                            string s; ya = (vistos.TryGetValue(a.ruta, out s) && s == Sello(info, a.sha256)) || Huella(dest) == a.sha256;
                         }
                         catch (IOException) { }
                     if (ya) { Suma(a.tamano, false); Interlocked.Increment(ref archivos); return; }
@@ -478,7 +478,7 @@ namespace Ralnera
         void Reparte(List<ArchivoMan> lista, int hilos, Action<ArchivoMan> hace)
         {
             int siguiente = -1; Exception primero = null;
-            var lios = Enumerable.Range(0, hilos).Select(_ => new Thread(() =>
+            var hebras = Enumerable.Range(0, hilos).Select(_ => new Thread(() =>
             {
                 // All threads stop taking work after the first error or a cancel. Files already
                 // being handled are allowed to finish.
@@ -490,7 +490,7 @@ namespace Ralnera
                     catch (Exception e) { Interlocked.CompareExchange(ref primero, e, null); }
                 }
             }) { IsBackground = true }).ToList();
-            lios.ForEach(x => x.Start()); lios.ForEach(x => x.Join());
+            hebras.ForEach(x => x.Start()); hebras.ForEach(x => x.Join());
             if (cancelado) throw new OperationCanceledException();
             // Errors other than Fallo and cancellation reach the caller as a disk Fallo carrying
             // the original message.
@@ -517,7 +517,7 @@ namespace Ralnera
                     if (pausado || cancelado) pedido.Abort();
                     string huella;
                     // se lee y se escribe de 128 KB en 128 KB, calculando la huella a la vez
-                    using (var r = (HttpWebResponse)pedido.GetResponse())
+                    using (var r = pedido.GetResponse())
                         using (var de = r.GetResponseStream())
                             using (var f = Abre(parte))
                                 using (var h = SHA256.Create())

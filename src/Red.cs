@@ -65,9 +65,9 @@ namespace Ralnera
             // unchanged.
             try
             {
-                using (HttpWebResponse r = (HttpWebResponse)Pide(url).GetResponse())
-                using (StreamReader r2 = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
-                    return r2.ReadToEnd();
+                using (WebResponse r = Pide(url).GetResponse())
+                using (StreamReader lector = new StreamReader(r.GetResponseStream(), Encoding.UTF8))
+                    return lector.ReadToEnd();
             }
             catch (WebException e) { throw new Fallo("red", e.Message); }
             catch (IOException e) { throw new Fallo("red", e.Message); }
