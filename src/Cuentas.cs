@@ -69,13 +69,13 @@ namespace Ralnera
             // Si el archivo falta o está dañado se empieza sin sesión.
             try
             {
-                var enc = ProtectedData.Unprotect(File.ReadAllBytes(AjustesCuentas.Archivo), null, DataProtectionScope.CurrentUser);
-                object origenes;
+                var claro = ProtectedData.Unprotect(File.ReadAllBytes(AjustesCuentas.Archivo), null, DataProtectionScope.CurrentUser);
+                object guardadas;
                 // The file maps origin to cookies; cookies stored for a different origin are
                 // ignored, so changing RALNERA_CUENTAS starts without a session.
-                if (!Red.Json<Dictionary<string, object>>(Encoding.UTF8.GetString(enc)).TryGetValue(AjustesCuentas.Origen, out origenes)) return;
+                if (!Red.Json<Dictionary<string, object>>(Encoding.UTF8.GetString(claro)).TryGetValue(AjustesCuentas.Origen, out guardadas)) return;
                 // Con el dominio y la ruta con que las pone el servicio: una galleta nueva sustituye a la guardada.
-                foreach (KeyValuePair<string, object> g in (Dictionary<string, object>)origenes)
+                foreach (KeyValuePair<string, object> g in (Dictionary<string, object>)guardadas)
                     caja.Add(AjustesCuentas.Base, new Cookie(g.Key, (string)g.Value, AjustesCuentas.Base.AbsolutePath) { Secure = AjustesCuentas.Base.Scheme == "https" });
             }
             catch (Exception) { }
@@ -136,22 +136,22 @@ namespace Ralnera
         {
             try
             {
-                var mision = Red.Pide(AjustesCuentas.Base + ruta);
-                mision.Method = metodo;
-                mision.CookieContainer = caja;
+                var pedido = Red.Pide(AjustesCuentas.Base + ruta);
+                pedido.Method = metodo;
+                pedido.CookieContainer = caja;
                 // A redirect comes back as its own status and never counts as Bien.
-                mision.AllowAutoRedirect = false;
+                pedido.AllowAutoRedirect = false;
                 if (metodo == "POST")
                 {
-                    mision.Headers["Origin"] = AjustesCuentas.Origen;
-                    mision.Headers["x-csrf"] = Csrf() ?? "";
-                    mision.ContentType = "application/json";
+                    pedido.Headers["Origin"] = AjustesCuentas.Origen;
+                    pedido.Headers["x-csrf"] = Csrf() ?? "";
+                    pedido.ContentType = "application/json";
                     var bytes = Encoding.UTF8.GetBytes(cuerpo == null ? "{}" : new JavaScriptSerializer().Serialize(cuerpo));
-                    mision.ContentLength = bytes.Length;
-                    using (var flujo = mision.GetRequestStream()) flujo.Write(bytes, 0, bytes.Length);
+                    pedido.ContentLength = bytes.Length;
+                    using (var flujo = pedido.GetRequestStream()) flujo.Write(bytes, 0, bytes.Length);
                 }
                 HttpWebResponse resp;
-                try { resp = (HttpWebResponse)mision.GetResponse(); }
+                try { resp = (HttpWebResponse)pedido.GetResponse(); }
                 catch (WebException e)
                 {
                     // Error statuses arrive as WebException; their body is still read and returned

@@ -49,10 +49,10 @@ namespace Ralnera
             Cancela();
             var verificador = Azar(32);
             var estado = Azar(16);
-            string competitiva;
+            string reto;
             // S256 challenge: SHA-256 of the ASCII verifier, base64url encoded, always 43
             // characters.
-            using (var sha = SHA256.Create()) competitiva = Base64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(verificador)));
+            using (var sha = SHA256.Create()) reto = Base64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(verificador)));
             TcpListener l;
             // Port 0 lets the system pick a free loopback port; the redirect address is built from
             // the port actually assigned.
@@ -69,7 +69,7 @@ namespace Ralnera
             var vuelta = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port;
             new Thread(() => Atiende(l, estado, verificador, vuelta, idioma)) { IsBackground = true }.Start();
             var p = new[] { "client_id", cliente, "redirect_uri", vuelta, "response_type", "code",
-                "scope", "openid email profile", "code_challenge", competitiva, "code_challenge_method", "S256",
+                "scope", "openid email profile", "code_challenge", reto, "code_challenge_method", "S256",
                 "state", estado, "hl", idioma, "prompt", "select_account" };
             var pregunta = new StringBuilder(AjustesCuentas.Google);
             // Name and value pairs; every value is percent-escaped, the first pair follows "?" and
@@ -103,18 +103,18 @@ namespace Ralnera
                         // Only the request line of a single read is used; linea[1] is the target,
                         // e.g. "/?state=...&code=...".
                         var linea = Encoding.ASCII.GetString(buf, 0, n).Split('\r')[0].Split(' ');
-                        var meta = new Dictionary<string, string>();
+                        var parametros = new Dictionary<string, string>();
                         if (linea.Length > 1 && linea[1].IndexOf('?') >= 0)
                             foreach (var par in linea[1].Substring(linea[1].IndexOf('?') + 1).Split('&'))
                             {
                                 var kv = par.Split(new[] { '=' }, 2);
                                 // '+' becomes a space before unescaping, as in form encoding.
-                                if (kv.Length == 2) meta[Uri.UnescapeDataString(kv[0])] = Uri.UnescapeDataString(kv[1].Replace('+', ' '));
+                                if (kv.Length == 2) parametros[Uri.UnescapeDataString(kv[0])] = Uri.UnescapeDataString(kv[1].Replace('+', ' '));
                             }
-                        string representacion, codigo, error;
-                        meta.TryGetValue("code", out codigo);
-                        meta.TryGetValue("error", out error);
-                        if (!meta.TryGetValue("state", out representacion) || representacion != estado || (codigo == null && error == null))
+                        string recibido, codigo, error;
+                        parametros.TryGetValue("code", out codigo);
+                        parametros.TryGetValue("error", out error);
+                        if (!parametros.TryGetValue("state", out recibido) || recibido != estado || (codigo == null && error == null))
                             Escribe(flujo, "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n", "");
                         else
                         {
