@@ -125,12 +125,12 @@ namespace Ralnera
 
             // El programa que se abre por el acceso debe seguir aunque el ZIP se borre:
             // se dejan dos copias juntas, el instalador y el Ralnera.exe que se abre.
-            string miyo = Application.ExecutablePath;
+            string yo = Application.ExecutablePath;
             string juego = Path.Combine(i.Carpeta, "Ralnera.exe");
             // When the installer is already running from the install folder, copying it onto
             // itself would fail.
-            if (!string.Equals(Path.GetFullPath(miyo), Path.GetFullPath(juego), StringComparison.OrdinalIgnoreCase))
-                File.Copy(miyo, juego, true);
+            if (!string.Equals(Path.GetFullPath(yo), Path.GetFullPath(juego), StringComparison.OrdinalIgnoreCase))
+                File.Copy(yo, juego, true);
 
             Acceso(Menu, juego, i.Carpeta);
             if (conEscritorio)

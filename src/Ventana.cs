@@ -235,8 +235,8 @@ namespace Ralnera
                     try
                     {
                         var todas = (Dictionary<string, object>)
-                            ((Dictionary<string, object>)Red.Json<Dictionary<string, object>>(
-                                Red.Texto(Ajustes.Base + "/descargas/novedades.json"))["versiones"]);
+                            Red.Json<Dictionary<string, object>>(
+                                Red.Texto(Ajustes.Base + "/descargas/novedades.json"))["versiones"];
                         var esta = (Dictionary<string, object>)todas[m.version];
                         var es = esta.ContainsKey("es") ? esta["es"] : new object[0];
                         var en = esta.ContainsKey("en") ? esta["en"] : es;
@@ -300,12 +300,12 @@ namespace Ralnera
                     // exactly 32 bytes and a non-empty account.
                     if (!r.Bien || !PermisoValido(p) || string.IsNullOrEmpty(cuenta))
                     {
-                        object falta2;
+                        object falta2fa;
                         // The checks run in order, so a 401 is always reported as a session
                         // problem even when the body also flags two-factor; 0, 429 and 5xx count
                         // as network trouble.
                         var razon = r.estado == 401 ? "sesion"
-                            : (r.Datos != null && r.Datos.TryGetValue("falta_2fa", out falta2) && falta2 is bool && (bool)falta2) ? "falta_2fa"
+                            : (r.Datos != null && r.Datos.TryGetValue("falta_2fa", out falta2fa) && falta2fa is bool && (bool)falta2fa) ? "falta_2fa"
                             : r.estado == 404 ? "nohay"
                             : (r.estado == 0 || r.estado >= 500 || r.estado == 429) ? "sinred" : "fallo";
                         Manda(M("jugar", "r", razon, "d", r.Payload));
